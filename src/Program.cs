@@ -1,0 +1,64 @@
+using System.Diagnostics;
+using Microsoft.Win32;
+
+namespace DallaLia
+{
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            ApplicationConfiguration.Initialize();
+
+            // Any argument equal to "--uninstall", in any case, skips the installer form entirely.
+            if (args.Any(a => a.Equals("--uninstall", StringComparison.OrdinalIgnoreCase)))
+            {
+                RunUninstaller();
+                return;
+            }
+
+            Application.Run(new InstallerForm());
+        }
+
+        private static void RunUninstaller()
+        {
+            // Trailing separators are trimmed so Path.Combine builds clean child paths under the
+            // install root.
+            var root = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (MessageBox.Show("Alritecless wirklich deinstallieren?\n\nClient und Launcher werden entfernt. Deine Config- und UserData-Ordner bleiben als Sicherung erhalten.",
+                    "Alritecless deinstallieren", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+            {
+                return;
+            }
+
+            try
+            {
+                ShortcutHelper.DeleteShortcuts();
+                // The key name must match the one RegisterUninstaller writes; false means a
+                // missing key is not an error.
+                try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Grimoraless", false); } catch { }
+
+                var launcher = Path.Combine(root, "Launcher");
+                var client = Path.Combine(root, "Client");
+                // Each removal is isolated so one locked folder does not stop the rest; Config and
+                // UserData are never touched.
+                try { if (Directory.Exists(launcher)) Directory.Delete(launcher, true); } catch { }
+                try { if (Directory.Exists(client)) Directory.Delete(client, true); } catch { }
+                try { File.Delete(Path.Combine(root, "install.json")); } catch { }
+
+                // A running executable cannot delete itself, so cmd waits two seconds for this
+                // process to exit and then deletes the file.
+                var self = Environment.ProcessPath ?? Path.Combine(root, "Uninstall.exe");
+                var cmd = "/c timeout /t 2 /nobreak >nul & del /f /q \"" + self + "\"";
+                Process.Start(new ProcessStartInfo("cmd.exe", cmd) { CreateNoWindow = true, UseShellExecute = false });
+
+                MessageBox.Show("Alritecless wurde deinstalliert. Config und UserData wurden beibehalten.",
+                    "Alritecless", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Deinstallation fehlgeschlagen: " + ex.Message, "Alritecless", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+    }
+}
