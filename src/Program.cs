@@ -48,7 +48,7 @@ namespace DallaLia
 
                 // A running executable cannot delete itself, so cmd waits two seconds for this
                 // process to exit and then deletes the file.
-                var self = Environment.ProcessPath ?? Path.Combine(root, "Uninstall.exe");
+                var self = Application.ExecutablePath ?? Path.Combine(root, "Uninstall.exe");
                 var cmd = "/c timeout /t 2 /nobreak >nul & del /f /q \"" + self + "\"";
                 Process.Start(new ProcessStartInfo("cmd.exe", cmd) { CreateNoWindow = true, UseShellExecute = false });
 
