@@ -115,7 +115,7 @@ namespace DallaLia
             var json = web.DownloadString(new Uri(baseUri, "manifest.json"));
             var loaded = JsonSerializer.Deserialize<DistributionManifest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
                          ?? throw new InvalidDataException("Das Manifest ist leer.");
-            if (loaded.Schema != 1) throw new InvalidDataException("Unbekannte Manifest-Version " + loaded.Schema + ".");
+            if (loaded.Schema != 1) throw new InvalidDataException("Unbekanntes Manifest-Schema " + loaded.Schema + ".");
             return loaded;
         }
 
