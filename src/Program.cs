@@ -34,17 +34,21 @@ namespace DallaLia
             try
             {
                 ShortcutHelper.DeleteShortcuts();
-                // The key name must match the one RegisterUninstaller writes; false means a
-                // missing key is not an error.
-                try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Grimoraless", false); } catch { }
 
                 var launcher = Path.Combine(root, "Launcher");
                 var client = Path.Combine(root, "Client");
                 // Each removal is isolated so one locked folder does not stop the rest; Config and
                 // UserData are never touched.
-                try { if (Directory.Exists(launcher)) Directory.Delete(launcher, true); } catch { }
-                try { if (Directory.Exists(client)) Directory.Delete(client, true); } catch { }
-                try { File.Delete(Path.Combine(root, "install.json")); } catch { }
+                var locked = new List<string>();
+                try { if (Directory.Exists(launcher)) Directory.Delete(launcher, true); } catch { locked.Add("Launcher"); }
+                try { if (Directory.Exists(client)) Directory.Delete(client, true); } catch { locked.Add("Client"); }
+                try { File.Delete(Path.Combine(root, "install.json")); } catch { locked.Add("install.json"); }
+                // What is left keeps the registry entry and this exe, so the uninstall can be run again.
+                if (locked.Count > 0) throw new IOException("Nicht alles ließ sich entfernen (" + string.Join(", ", locked) + "). Bitte Launcher und Spiel schließen und erneut deinstallieren.");
+
+                // The key name must match the one RegisterUninstaller writes; false means a
+                // missing key is not an error.
+                try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Grimoraless", false); } catch { }
 
                 // A running executable cannot delete itself, so cmd waits two seconds for this
                 // process to exit and then deletes the file.

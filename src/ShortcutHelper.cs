@@ -81,7 +81,7 @@ namespace DallaLia
             // gives 5120.
             key.SetValue("EstimatedSize", (int)Math.Min(int.MaxValue, Math.Max(1, installedBytes / 1024)), Microsoft.Win32.RegistryValueKind.DWord);
             key.SetValue("NoModify", 1, Microsoft.Win32.RegistryValueKind.DWord);
-            key.SetValue("NoRepair", 0, Microsoft.Win32.RegistryValueKind.DWord);
+            key.SetValue("NoRepair", 1, Microsoft.Win32.RegistryValueKind.DWord);
         }
     }
 }
