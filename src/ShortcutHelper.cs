@@ -37,7 +37,7 @@ namespace DallaLia
             // WScript.Shell is late-bound COM; an unregistered ProgID throws instead of passing
             // null on.
             var type = Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("Windows Script Host ist nicht verfügbar.");
-            dynamic shell = Activator.CreateInstance(type!)!;
+            dynamic shell = Activator.CreateInstance(type)!;
             dynamic shortcut = shell.CreateShortcut(path);
             try
             {
